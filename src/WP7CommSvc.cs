@@ -20,13 +20,17 @@ namespace Jallero.HandySafe.WP7CommSvc
 
         #region Singleton
         static WP7CommSvc _instance = null;
+        static readonly object _instanceLock = new object();
         public static WP7CommSvc Instance
         {
             get
             {
-                if (_instance == null)
+                lock (_instanceLock)
                 {
-                    _instance = new WP7CommSvc();
+                    if (_instance == null)
+                    {
+                        _instance = new WP7CommSvc();
+                    }
                 }
                 return _instance;
             }
@@ -96,7 +100,7 @@ namespace Jallero.HandySafe.WP7CommSvc
             RemoveDeadSessions();
             lock (_sessions)
             {
-                return _sessions.Keys;
+                return _sessions.Keys.ToArray();
             }
         }
         #endregion

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -134,7 +135,9 @@ namespace Jallero.HandySafe.WP7CommSvc.Tests
         {
             IWP7CommSvc phone = NewPhone();
             string[] before = _desktop.Sessions();
+            ICollection<string> listed = WP7CommSvc.Instance.GetAvailableSessions();
             phone.Connect();
+            Assert.Equal(before, listed);
 
             _desktop.Send("{\"Type\":0,\"Transaction\":42}");
             Response response = _desktop.Read();
