@@ -54,7 +54,6 @@ namespace Jallero.HandySafe.WP7CommSvc
             binding.MaxBufferSize = 67108864;
             binding.MaxReceivedMessageSize = 67108864;
             binding.SendTimeout = TimeSpan.FromSeconds(15);
-            binding.MaxReceivedMessageSize = 67108864;
             binding.ReaderQuotas.MaxArrayLength = 67108864;
             binding.ReaderQuotas.MaxStringContentLength = 67108864;
             binding.TransferMode = System.ServiceModel.TransferMode.Streamed;
