@@ -49,14 +49,14 @@ namespace Jallero.HandySafe.WP7CommSvc
             Uri baseAddress = new Uri(String.Format("http://{0}:{1}/WP7CommSvc", GetHostIPV4(), WP7CommSvcPort));
             _wp7CommService = new ServiceHost(WP7CommSvc.Instance, baseAddress);
 
-            System.ServiceModel.BasicHttpBinding binding = new System.ServiceModel.BasicHttpBinding(BasicHttpSecurityMode.None);
+            BasicHttpBinding binding = new BasicHttpBinding(BasicHttpSecurityMode.None);
             binding.MaxBufferPoolSize = 67108864;
             binding.MaxBufferSize = 67108864;
             binding.MaxReceivedMessageSize = 67108864;
             binding.SendTimeout = TimeSpan.FromSeconds(15);
             binding.ReaderQuotas.MaxArrayLength = 67108864;
             binding.ReaderQuotas.MaxStringContentLength = 67108864;
-            binding.TransferMode = System.ServiceModel.TransferMode.Streamed;
+            binding.TransferMode = TransferMode.Streamed;
             _wp7CommService.AddServiceEndpoint(typeof(IWP7CommSvc), binding, "");
 
             ServiceMetadataBehavior behavior = _wp7CommService.Description.Behaviors.Find<ServiceMetadataBehavior>();
@@ -84,9 +84,8 @@ namespace Jallero.HandySafe.WP7CommSvc
 
         string GetHostIPV4()
         {
-            System.Net.IPHostEntry host;
-            host = System.Net.Dns.GetHostEntry(Dns.GetHostName());
-            foreach (System.Net.IPAddress ip in host.AddressList)
+            IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
+            foreach (IPAddress ip in host.AddressList)
             {
                 if (ip.AddressFamily == AddressFamily.InterNetwork)
                 {
@@ -167,7 +166,7 @@ namespace Jallero.HandySafe.WP7CommSvc
             } while (response.Poll == true);
         }
 
-        void PCCommService_SendErrorResponse(System.Net.Sockets.Socket sock, Request request)
+        void PCCommService_SendErrorResponse(Socket sock, Request request)
         {
             Response response = new Response()
             {
