@@ -91,7 +91,7 @@ namespace Jallero.HandySafe.WP7CommSvc
             {
                 RemoveDeadSessions(); 
                 res = _sessions.SafeGet(session).PopResponse(SessionIdleTimeout/5);
-            } while (res == null && wait != false);
+            } while (res == null && wait);
             return res;
         }
 

@@ -152,7 +152,7 @@ namespace Jallero.HandySafe.WP7CommSvc
         {
             WP7CommSvc.Instance.AddRequestToPool(e.Request);
 
-            if (e.Request.Poll == true)
+            if (e.Request.Poll)
             {
                 return;
             }
@@ -163,7 +163,7 @@ namespace Jallero.HandySafe.WP7CommSvc
             {
                 response = WP7CommSvc.Instance.GetResponseFromPool(e.Request.Session, true);
                 _pcCommService.SendResponse(sock, response);
-            } while (response.Poll == true);
+            } while (response.Poll);
         }
 
         void PCCommService_SendErrorResponse(Socket sock, Request request)
