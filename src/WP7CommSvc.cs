@@ -135,8 +135,7 @@ namespace Jallero.HandySafe.WP7CommSvc
                 {
                     lock (_requests)
                     {
-                        TimeSpan diff = DateTime.Now.Subtract(_idleTimer);
-                        return diff;
+                        return DateTime.Now.Subtract(_idleTimer);
                     }
                 }
             }
